@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+
+namespace AlvoBex
+{
+    sealed class Entrada
+    {
+        public string Ruta;
+        public long Bytes;
+        public string Sha;            // bytes del archivo tal cual están
+        /// <summary>
+        /// Same form as Cdc.Perfil, for example "fastcdc1:8192". Cdc.DePerfil gives null when it
+        /// cannot read it.
+        /// </summary>
+        public string Cdc;            // perfil del partido por contenido del archivo
+        public List<TrozoMan> Trozos;
+    }
+
+    sealed class Manifiesto
+    {
+        public string Version = "";      // la que describe estos mismos archivos
+        public long LanzadorBytes;
+        public string LanzadorSha = "";
+        public string LanzadorVersion = "";
+        public string Cdn = "";
+        public List<Entrada> Archivos = new List<Entrada>();
+    }
+}
