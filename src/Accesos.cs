@@ -225,7 +225,7 @@ namespace AlvoBex
             string padre = Path.GetDirectoryName(raiz) ?? Path.GetTempPath();
             // The first ping waits about three seconds for this process to exit. If the folder is
             // still there, it waits about six more and tries once again.
-            string guion = "ping -n 4 127.0.0.1 >nul & rd /s /q \"%SEIUN_BORRAR%\" & if exist \"%SEIUN_BORRAR%\" (ping -n 7 127.0.0.1 >nul & rd /s /q \"%SEIUN_BORRAR%\")";
+            string guion = "ping -n 4 127.0.0.1 >nul & rd /s /q \"%GARTEVEX_BORRAR%\" & if exist \"%GARTEVEX_BORRAR%\" (ping -n 7 127.0.0.1 >nul & rd /s /q \"%GARTEVEX_BORRAR%\")";
             var inicio = new ProcessStartInfo("cmd.exe", "/s /c \"" + guion + "\"")
             {
                 CreateNoWindow = true, UseShellExecute = false,
