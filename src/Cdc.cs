@@ -8,6 +8,14 @@ using System.Threading;
 
 namespace AlvoBex
 {
+    // Un trozo de un archivo instalado
+    internal struct TrozoCdc
+    {
+        public long Pos;
+        public int Len;
+        public string Sha;
+    }
+
     // Partido por contenido (FastCDC): estable aunque añadan o quiten cosas delante.
     internal sealed class Cdc
     {

@@ -65,6 +65,9 @@ namespace AlvoBex
             catch { return null; }
         }
 
+        // Abrir ya dejó la copia instalada: a este proceso no le queda nada que hacer
+        public static bool Abierto;
+
         /// <returns>0 sigue hacia el juego; cualquier otra cosa termina aquí.</returns>
         public static int Ofrecer(string exePropio, string argumentos)
         {
@@ -131,6 +134,7 @@ namespace AlvoBex
         /// </summary>
         static int Abrir(string exe, string carpeta, string argumentos)
         {
+            Abierto = true;
             // El instalador se limita a dejar la copia lista, para preparar un paquete
             // o comprobarlo sin que salga el lanzador en medio.
             if (Environment.GetEnvironmentVariable("GARTEVEX_INSTALAR_SIN_ABRIR") == "1") return 0;

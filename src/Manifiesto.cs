@@ -16,6 +16,14 @@ namespace AlvoBex
         public List<TrozoMan> Trozos;
     }
 
+    // Un trozo de la lista del manifiesto
+    sealed class TrozoMan
+    {
+        public string Sha;            // sha256 del trozo sin comprimir
+        public int Len;               // bytes sin comprimir
+        public int Comp;              // bytes comprimidos: lo que cruza la red
+    }
+
     sealed class Manifiesto
     {
         public string Version = "";      // la que describe estos mismos archivos

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Cache;
@@ -1871,6 +1872,107 @@ namespace AlvoBex
             Process.Start(new ProcessStartInfo { FileName = exe, Arguments = Opciones.Unir(op.ParaJuego), WorkingDirectory = raiz, UseShellExecute = false });
             Log("juego iniciado");
             return 0;
+        }
+    }
+
+    // Lo único que el núcleo sabe de la persona
+    internal interface Ui
+    {
+        void Estado(string texto);
+        void Detalle(string texto);
+        void Progreso(double fraccion);   // de 0 a 1
+        void Pausa(int ms);
+        bool Reintentar(string texto);    // true: se prueba otra vez
+    }
+
+    internal static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Opciones op = new Opciones(args);
+            string raiz = Path.GetDirectoryName(op.RutaPropia);
+            if (op.Desinstalar) return Accesos.Desinstalar(raiz);
+            if (op.YaReemplazado) Reemplazar(op, raiz);
+            if (!Instalacion.CarpetaPropia(raiz))
+            {
+                int r = Instalacion.Ofrecer(op.RutaPropia, Opciones.Unir(args));
+                // Cancelar sigue hacia el juego desde aquí; tras abrir la copia instalada se acaba
+                if (r != 0 || Instalacion.Abierto) return r;
+            }
+            Accesos.CrearSiFaltan(raiz, op.RutaPropia);
+            using (VentanaLanzador v = new VentanaLanzador())
+            {
+                int codigo = 0;
+                // El núcleo trabaja en su hilo; al acabar se cierra la ventana
+                v.Shown += (s, e) => new Thread(() =>
+                {
+                    try { codigo = new Lanzador(raiz, op, v).Ejecutar(); }
+                    finally { v.EnVentana(v.Close); }
+                }) { IsBackground = true }.Start();
+                Application.Run(v);
+                return codigo;
+            }
+        }
+
+        // El lanzador nuevo espera a que acabe el viejo y se copia encima de AlvoBex.exe
+        static void Reemplazar(Opciones op, string raiz)
+        {
+            try { using (Process p = Process.GetProcessById(op.PidReemplazado)) p.WaitForExit(30000); }
+            catch { }   // ya había terminado
+            string destino = Path.Combine(raiz, Instalacion.NombreLanzador);
+            for (int intento = 1; ; intento++)
+            {
+                try { File.Copy(op.RutaPropia, destino, true); op.RutaPropia = destino; return; }
+                catch (Exception e)
+                {
+                    // Mientras el viejo lo tenga abierto se reintenta un rato
+                    if (intento < 20) { Thread.Sleep(500); continue; }
+                    try { File.AppendAllText(Path.Combine(raiz, "alvobex.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " no se pudo reemplazar el lanzador: " + e.Message + "\r\n"); }
+                    catch { }
+                    return;
+                }
+            }
+        }
+    }
+
+    // La ventana del lanzador: estado, barra y detalle
+    internal sealed class VentanaLanzador : Form, Ui
+    {
+        readonly Label estado = new Label(), detalle = new Label();
+        readonly ProgressBar barra = new ProgressBar { Maximum = 1000 };
+
+        public VentanaLanzador()
+        {
+            Text = "GARTEVEX";
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
+            ClientSize = new Size(520, 140);
+            BackColor = Color.FromArgb(20, 23, 28); ForeColor = Color.FromArgb(230, 233, 238);
+            Font = new Font("Segoe UI", 9.5f);
+            estado.SetBounds(24, 20, 472, 30); estado.Font = new Font("Segoe UI", 12f);
+            barra.SetBounds(24, 58, 472, 16);
+            detalle.SetBounds(24, 86, 472, 34); detalle.ForeColor = Color.FromArgb(154, 163, 175); detalle.Font = new Font("Segoe UI", 8.5f);
+            Controls.AddRange(new Control[] { estado, barra, detalle });
+        }
+
+        // Cada llamada pasa al hilo de la ventana sin que el que llama espere
+        internal void EnVentana(Action a)
+        {
+            try { BeginInvoke(a); } catch (InvalidOperationException) { }   // ya cerrada
+        }
+
+        public void Estado(string texto) { EnVentana(() => estado.Text = texto); }
+        public void Detalle(string texto) { EnVentana(() => detalle.Text = texto); }
+        public void Progreso(double fraccion) { EnVentana(() => barra.Value = (int)(fraccion * barra.Maximum)); }
+        public void Pausa(int ms) { Thread.Sleep(ms); }
+
+        public bool Reintentar(string texto)
+        {
+            return (DialogResult)Invoke((Func<DialogResult>)(() => MessageBox.Show(this, texto, "GARTEVEX", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning))) == DialogResult.Retry;
         }
     }
 }
