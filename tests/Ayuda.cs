@@ -108,7 +108,11 @@ namespace AlvoBex.Pruebas
         public void Poner(string rel, byte[] datos) { Ayuda.Poner(Carpeta, rel, datos); }
         public byte[] Leer(string rel) { return File.ReadAllBytes(Path.Combine(Carpeta, rel)); }
 
-        public void Dispose() { try { p.Kill(); } catch { } }
+        public void Dispose()
+        {
+            try { p.Kill(); } catch { }
+            Directory.Delete(Carpeta, true);
+        }
     }
 
     // Contesta cada petición con lo que diga el test

@@ -101,7 +101,9 @@ namespace AlvoBex.Pruebas
             File.WriteAllText(Path.Combine(otra, "AlvoBex.exe"), "viejo");
             string exe = Path.Combine(otra, "AlvoBex.exe.nuevo");
             File.Copy(Path.Combine(Ayuda.Bin, "AlvoBex.exe"), exe);
-            Assert.Equal(2, Ayuda.Correr(exe, "--reemplazar 1 --comprobar", "GARTEVEX_ORIGEN", Ayuda.Nadie(), "GARTEVEX_INICIO", Ayuda.Carpeta("inicio")));
+            int viejo;
+            using (Process p = Process.Start("true")) { p.WaitForExit(); viejo = p.Id; }
+            Assert.Equal(2, Ayuda.Correr(exe, "--reemplazar " + viejo + " --comprobar", "GARTEVEX_ORIGEN", Ayuda.Nadie(), "GARTEVEX_INICIO", Ayuda.Carpeta("inicio")));
             Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(Path.Combine(otra, "AlvoBex.exe")));
         }
 
