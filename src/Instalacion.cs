@@ -199,7 +199,9 @@ namespace AlvoBex
                 using (f)
                 {
                     if (f.ShowDialog(this) != DialogResult.OK) return;
-                    string p = f.SelectedPath.TrimEnd('\\');
+                    string p = f.SelectedPath;
+                    // A drive root keeps its '\': "D:" alone would name the drive's current folder.
+                    if (p != Path.GetPathRoot(p)) p = p.TrimEnd('\\');
                     // A chosen folder already named GARTEVEX is kept as it is, so it is not nested
                     // twice.
                     if (!string.Equals(Path.GetFileName(p), "GARTEVEX", StringComparison.OrdinalIgnoreCase))

@@ -695,6 +695,7 @@ namespace AlvoBex
                             try { rsp.Close(); } catch { }
                             return true;
                         }
+                        try { rsp.Close(); } catch { }
                     }
                 }
                 System.Net.Sockets.SocketException so = c as System.Net.Sockets.SocketException;
@@ -1212,6 +1213,7 @@ namespace AlvoBex
                         catch (WebException e) when (e.Response is HttpWebResponse r && r.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                         {
                             // El parcial ya no corresponde a este archivo: se rehace
+                            r.Close();
                             File.Delete(parte);
                             // Raised inside the catch, so the outer handler counts a normal failed
                             // attempt.
