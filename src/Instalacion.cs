@@ -72,14 +72,14 @@ namespace AlvoBex
         public static int Ofrecer(string exePropio, string argumentos)
         {
             // Con GARTEVEX_INSTALAR_EN se instala en esa carpeta sin preguntar.
-            string toroPorOrden = Environment.GetEnvironmentVariable("GARTEVEX_INSTALAR_EN");
+            string carpetaPorOrden = Environment.GetEnvironmentVariable("GARTEVEX_INSTALAR_EN");
             // GARTEVEX_INSTALAR_EN skips both the "already installed" question and the window. Return
             // codes: 0 continue, 3 unsuitable folder, 1 failure.
-            bool aToroPorOrden = !string.IsNullOrWhiteSpace(toroPorOrden);
+            bool porOrden = !string.IsNullOrWhiteSpace(carpetaPorOrden);
             string carpeta;
-            if (aToroPorOrden)
+            if (porOrden)
             {
-                carpeta = toroPorOrden.Trim();
+                carpeta = carpetaPorOrden.Trim();
             }
             else
             {
