@@ -16,7 +16,7 @@ namespace AlvoBex
     internal static class Accesos
     {
         /// <summary>
-        /// Used as the Start-menu folder name and as the description of both game shortcuts.
+        /// Used as the Start-menu folder name and in the names and descriptions of the shortcuts.
         /// </summary>
         public const string Nombre = "GARTEVEX 星";
         const string Marca = "gartevex_accesos.txt";
@@ -63,10 +63,10 @@ namespace AlvoBex
                 // The non-short-circuit & makes sure all three shortcuts are attempted even if an
                 // earlier one fails.
                 bool ok =
-                    Crear(Path.Combine(Escritorio(), "GARTEVEX 星.lnk"), exeLanzador, "", raiz, destino, Nombre) &
-                    Crear(Path.Combine(inicio, "GARTEVEX 星.lnk"), exeLanzador, "", raiz, destino, Nombre) &
-                    Crear(Path.Combine(inicio, Textos.Get("acc_desinstalar") + " GARTEVEX 星.lnk"),
-                          exeLanzador, "--desinstalar", raiz, destino, Textos.Get("acc_desinstalar") + " GARTEVEX 星");
+                    Crear(Path.Combine(Escritorio(), Nombre + ".lnk"), exeLanzador, "", raiz, destino, Nombre) &
+                    Crear(Path.Combine(inicio, Nombre + ".lnk"), exeLanzador, "", raiz, destino, Nombre) &
+                    Crear(Path.Combine(inicio, Textos.Get("acc_desinstalar") + " " + Nombre + ".lnk"),
+                          exeLanzador, "--desinstalar", raiz, destino, Textos.Get("acc_desinstalar") + " " + Nombre);
                 // The marker is written only when all three succeeded, so a partial failure is
                 // retried on the next call.
                 if (ok) File.WriteAllText(marca, raiz);
@@ -139,7 +139,7 @@ namespace AlvoBex
         // Borra los accesos de GARTEVEX (escritorio y menú Inicio). El resto de archivos lo hace otro proceso.
         public static void QuitarAccesos()
         {
-            try { string f = Path.Combine(Escritorio(), "GARTEVEX 星.lnk"); if (File.Exists(f)) File.Delete(f); } catch { }
+            try { string f = Path.Combine(Escritorio(), Nombre + ".lnk"); if (File.Exists(f)) File.Delete(f); } catch { }
             // This removes the whole Start-menu folder, the uninstall shortcut included. Each
             // deletion has its own try, so one failing does not stop the other.
             try { string c = CarpetaInicio(); if (Directory.Exists(c)) Directory.Delete(c, true); } catch { }
