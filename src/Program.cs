@@ -691,7 +691,7 @@ namespace AlvoBex
                         if (code == 503 || code == 429)
                         {
                             int s;
-                            if (int.TryParse(rsp.Headers["Retry-After"], out s) && s > 0) espera = Math.Min(s, EsperaCdnCertificado);
+                            if (int.TryParse(rsp.Headers["Retry-After"], out s) && s > 0) espera = Math.Min(s, 300);
                             try { rsp.Close(); } catch { }
                             return true;
                         }
@@ -751,7 +751,7 @@ namespace AlvoBex
                 s = (retryAfter > 0 ? retryAfter : 20) + azar.Next(-5, 21);
             }
             // Kept between 15 and 40 s. A positive GARTEVEX_COLA_ESPERA_SEG replaces the result.
-            s = Math.Max(15, Math.Min(MaxRechazosSeguidos, s));
+            s = Math.Max(15, Math.Min(40, s));
             int env; if (int.TryParse(Environment.GetEnvironmentVariable("GARTEVEX_COLA_ESPERA_SEG"), out env) && env > 0) s = env;
             Log("cola de descargas: servidor ocupado, se espera " + s + " s y se reintenta (paralelismo " + permitidas + ")");
             // Waits in 500 ms steps. abortar ends the wait early.
