@@ -1158,22 +1158,22 @@ namespace AlvoBex
             }
             for (int intento = 1; intento <= 5; intento++)
             {
-                long yo = 0;
+                long contado = 0;
                 PlazaCola pl = null;
                 try
                 {
                     string url = UrlArchivo(sha);
                     // Los grandes van por tramos mientras el servidor admita Range
-                    bool esC = bytes >= UmbralGrande && !SinRango;
+                    bool porTramos = bytes >= UmbralGrande && !SinRango;
                     // On failure, BajarTrozos progress is taken back. If ranges are refused, the
                     // partial is discarded and the next attempt goes sequential at once.
-                    if (esC) { if (!BajarTrozos(sha, bytes, parte, nombre, out yo)) { Desc(yo); yo = 0; if (SinRango) { Log("el servidor no admite Range: descarga en secuencia"); BorrarParte(parte); continue; } Thread.Sleep(Math.Min(8000, 800 << (intento - 1))); continue; } }
+                    if (porTramos) { if (!BajarTrozos(sha, bytes, parte, nombre, out contado)) { Desc(contado); contado = 0; if (SinRango) { Log("el servidor no admite Range: descarga en secuencia"); BorrarParte(parte); continue; } Thread.Sleep(Math.Min(8000, 800 << (intento - 1))); continue; } }
                     // After a tramo download, tam equals bytes, so the sequential request is
                     // skipped and verification follows.
-                    long tam = esC ? bytes : (File.Exists(parte) ? new FileInfo(parte).Length : 0);
+                    long tam = porTramos ? bytes : (File.Exists(parte) ? new FileInfo(parte).Length : 0);
                     // A tramo-written .part is preallocated, so its length says nothing about
                     // progress and it cannot be appended to. It is discarded.
-                    if (!esC && File.Exists(parte + ".trozos")) { BorrarParte(parte); tam = 0; }
+                    if (!porTramos && File.Exists(parte + ".trozos")) { BorrarParte(parte); tam = 0; }
                     if (tam > bytes) { File.Delete(parte); tam = 0; }
                     if (tam < bytes)
                     {
@@ -1188,15 +1188,15 @@ namespace AlvoBex
                                 // Un servidor que no admite secciones devuelve
                                 // 200 y el archivo entero: se trata como tal
                                 // en vez de añadirlo al final del parcial.
-                                bool C = r.StatusCode == HttpStatusCode.PartialContent;
+                                bool parcial = r.StatusCode == HttpStatusCode.PartialContent;
                                 // A 200 brings the whole file, so the partial is replaced instead
                                 // of appended to.
-                                if (!C) tam = 0;
-                                if (!C && File.Exists(parte)) File.Delete(parte);
-                                yo = tam;
+                                if (!parcial) tam = 0;
+                                if (!parcial && File.Exists(parte)) File.Delete(parte);
+                                contado = tam;
                                 // Bytes kept from the partial count toward progress, not speed.
                                 Avanza(tam, false);
-                                using (FileStream fs = new FileStream(parte, C ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 20))
+                                using (FileStream fs = new FileStream(parte, parcial ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 20))
                                 using (Stream s = r.GetResponseStream())
                                 {
                                     byte[] b = new byte[BufferRed];
@@ -1204,7 +1204,7 @@ namespace AlvoBex
                                     while ((n = s.Read(b, 0, b.Length)) > 0)
                                     {
                                         fs.Write(b, 0, n);
-                                        yo += n;
+                                        contado += n;
                                         Avanza(n, true);
                                     }
                                 }
@@ -1228,21 +1228,21 @@ namespace AlvoBex
                     if (actual < bytes)
                     {
                         Log("descarga incompleta de " + nombre + " (" + actual + " / " + bytes + "), se reanuda");
-                        Desc(yo);
+                        Desc(contado);
                         Thread.Sleep(500);
                         continue;
                     }
                     if (actual == bytes)
                     {
                         // Large files show the hashing percentage.
-                        string h2 = bytes >= UmbralGrande ? ShaConAvance(parte, bytes) : Sha(parte, null);
-                        if (h2 == sha)
+                        string calculado = bytes >= UmbralGrande ? ShaConAvance(parte, bytes) : Sha(parte, null);
+                        if (calculado == sha)
                         {
                             if (File.Exists(listo)) File.Delete(listo);
                             File.Move(parte, listo);
                             if (File.Exists(parte + ".trozos")) File.Delete(parte + ".trozos");
                             // The tramo path already reported success per tramo.
-                            if (!esC) ExitoArchivo(url);
+                            if (!porTramos) ExitoArchivo(url);
                             return true;
                         }
                     }
@@ -1250,7 +1250,7 @@ namespace AlvoBex
                     // A hash mismatch or a longer file discards everything and counts as a CDN
                     // failure.
                     BorrarParte(parte);
-                    Desc(yo);
+                    Desc(contado);
                     FalloArchivo();
                     continue;
                 }
@@ -1261,14 +1261,14 @@ namespace AlvoBex
                     {
                         // La plaza se suelta antes de esperar
                         if (pl != null) { pl.Dispose(); pl = null; }
-                        Desc(yo);
+                        Desc(contado);
                         EsperarCola(espera, null);
                         intento--;
                         continue;
                     }
                     Log("descarga " + nombre + " intento " + intento + ": " + e.Message);
                     FalloArchivo(e);
-                    Desc(yo);
+                    Desc(contado);
                     Thread.Sleep(Math.Min(8000, 800 << (intento - 1)));
                 }
                 finally { if (pl != null) pl.Dispose(); }
@@ -1798,7 +1798,7 @@ namespace AlvoBex
             for (int intento = 1; intento <= 5; intento++)
             {
                 if (abortar()) throw new IOException("abortado");
-                long yo = 0;
+                long contado = 0;
                 PlazaCola pl = null;
                 try
                 {
@@ -1815,7 +1815,7 @@ namespace AlvoBex
                             while ((n = s.Read(b, 0, b.Length)) > 0)
                             {
                                 ms.Write(b, 0, n);
-                                yo += n;
+                                contado += n;
                                 Avanza(n, true);
                                 cuenta(n);
                                 if (abortar()) throw new IOException("abortado");
@@ -1842,10 +1842,10 @@ namespace AlvoBex
                         continue;
                     }
                     ultimo = e;
-                    Desc(yo);
+                    Desc(contado);
                     // Takes the failed attempt's bytes back from both the global progress and the
                     // caller's count.
-                    cuenta(-yo);
+                    cuenta(-contado);
                     FalloArchivo(e, url);
                     // FalloArchivo may have switched to the origin, so the next attempt recomputes
                     // the address.
