@@ -864,7 +864,7 @@ namespace AlvoBex
                 Interlocked.Add(ref descargado, n);
                 Interlocked.Exchange(ref ultimoByteMs, reloj.ElapsedMilliseconds);
             }
-            // Clamped because totals shrink and Desc can take progress back.
+            // Clamped because totals shrink and Descontar can take progress back.
             ui.Progreso(Math.Max(0, Math.Min(1, (double)h / totalAProcesar)));
             Informar(false);
         }
@@ -1167,7 +1167,7 @@ namespace AlvoBex
                     bool porTramos = bytes >= UmbralGrande && !SinRango;
                     // On failure, BajarTrozos progress is taken back. If ranges are refused, the
                     // partial is discarded and the next attempt goes sequential at once.
-                    if (porTramos) { if (!BajarTrozos(sha, bytes, parte, nombre, out contado)) { Desc(contado); contado = 0; if (SinRango) { Log("el servidor no admite Range: descarga en secuencia"); BorrarParte(parte); continue; } Thread.Sleep(Math.Min(8000, 800 << (intento - 1))); continue; } }
+                    if (porTramos) { if (!BajarTrozos(sha, bytes, parte, nombre, out contado)) { Descontar(contado); contado = 0; if (SinRango) { Log("el servidor no admite Range: descarga en secuencia"); BorrarParte(parte); continue; } Thread.Sleep(Math.Min(8000, 800 << (intento - 1))); continue; } }
                     // After a tramo download, tam equals bytes, so the sequential request is
                     // skipped and verification follows.
                     long tam = porTramos ? bytes : (File.Exists(parte) ? new FileInfo(parte).Length : 0);
@@ -1228,7 +1228,7 @@ namespace AlvoBex
                     if (actual < bytes)
                     {
                         Log("descarga incompleta de " + nombre + " (" + actual + " / " + bytes + "), se reanuda");
-                        Desc(contado);
+                        Descontar(contado);
                         Thread.Sleep(500);
                         continue;
                     }
@@ -1250,7 +1250,7 @@ namespace AlvoBex
                     // A hash mismatch or a longer file discards everything and counts as a CDN
                     // failure.
                     BorrarParte(parte);
-                    Desc(contado);
+                    Descontar(contado);
                     FalloArchivo();
                     continue;
                 }
@@ -1261,14 +1261,14 @@ namespace AlvoBex
                     {
                         // La plaza se suelta antes de esperar
                         if (pl != null) { pl.Dispose(); pl = null; }
-                        Desc(contado);
+                        Descontar(contado);
                         EsperarCola(espera, null);
                         intento--;
                         continue;
                     }
                     Log("descarga " + nombre + " intento " + intento + ": " + e.Message);
                     FalloArchivo(e);
-                    Desc(contado);
+                    Descontar(contado);
                     Thread.Sleep(Math.Min(8000, 800 << (intento - 1)));
                 }
                 finally { if (pl != null) pl.Dispose(); }
@@ -1277,7 +1277,7 @@ namespace AlvoBex
         }
 
         // Devuelve al progreso lo que un intento fallido había contado
-        private void Desc(long n)
+        private void Descontar(long n)
         {
             // Never takes progress below zero. Example: hecho 10 and n 25 gives 0.
             Interlocked.Add(ref hecho, -Math.Min(Interlocked.Read(ref hecho), n));
@@ -1649,7 +1649,7 @@ namespace AlvoBex
             Log("trozos de " + a.Ruta + ": " + a.Trozos.Count + " · copiar " + copias.Count + " tramos (" + (aCopiar >> 20) + " MB, " + (mismo >> 20) + " en la misma posición que en lo instalado) · bajar " + orden.Count + " (" + (aBajar >> 20) + " MB comprimidos) · ya escritos " + (System.Linq.Enumerable.Count(ok, x => x)));
             // Undoes this attempt: adds delta back to the total and removes the bytes it
             // downloaded from progress.
-            Action recordar = delegate { Interlocked.Add(ref totalAProcesar, delta); Desc(Interlocked.Read(ref aportado)); };
+            Action recordar = delegate { Interlocked.Add(ref totalAProcesar, delta); Descontar(Interlocked.Read(ref aportado)); };
             if (orden.Count == 0 && copias.Count > 0) ui.Detalle(Textos.Get("montando"));
 
             bool fallo = false;
@@ -1842,7 +1842,7 @@ namespace AlvoBex
                         continue;
                     }
                     ultimo = e;
-                    Desc(contado);
+                    Descontar(contado);
                     // Takes the failed attempt's bytes back from both the global progress and the
                     // caller's count.
                     cuenta(-contado);
