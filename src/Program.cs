@@ -387,7 +387,7 @@ namespace AlvoBex
             long visto = 0; int ult = -1;
             // Math.Max keeps a zero-byte file from dividing by zero. The text is only refreshed
             // when the percentage changes.
-            return Sha(ruta, m0 => { visto += m0; int p = (int)(visto * 100 / Math.Max(1, bytes)); if (p != ult) { ult = p; ui.Detalle(Textos.Comprobando(p)); } });
+            return Sha(ruta, n => { visto += n; int p = (int)(visto * 100 / Math.Max(1, bytes)); if (p != ult) { ult = p; ui.Detalle(Textos.Comprobando(p)); } });
         }
 
         // Un archivo con el tamaño y la fecha de la última comprobación no se
@@ -885,12 +885,12 @@ namespace AlvoBex
                 while (muestraT.Count > 2 && ya - muestraT.Peek() > 8000) { muestraT.Dequeue(); muestraB.Dequeue(); }
 
                 double mb = 0, seg = -1;
-                long anchoModo = ya - muestraT.Peek();
+                long ancho = ya - muestraT.Peek();
                 // Speed is shown only after 1.5 s of window. Before that the speed is 0 and the
                 // time -1.
-                if (anchoModo >= 1500)
+                if (ancho >= 1500)
                 {
-                    double bps = (b - muestraB.Peek()) * 1000.0 / anchoModo;
+                    double bps = (b - muestraB.Peek()) * 1000.0 / ancho;
                     mb = bps / 1048576.0;
                     // Example: 300 MiB left at 5 MiB/s gives 60 s.
                     if (bps > 1) seg = Math.Max(0, totalAProcesar - t) / bps;
@@ -1370,12 +1370,12 @@ namespace AlvoBex
                                 long p = 0;
                                 for (int i = 1; i < l.Length; i++)
                                 {
-                                    string[] p1 = l[i].Split(' ');
+                                    string[] campos = l[i].Split(' ');
                                     // One malformed line discards the whole list. A bad number
                                     // throws and leads to re-chunking.
-                                    if (p1.Length != 2 || p1[0].Length != 64) { ts = null; break; }
-                                    int n = int.Parse(p1[1]);
-                                    ts.Add(new TrozoCdc { Pos = p, Len = n, Sha = p1[0] });
+                                    if (campos.Length != 2 || campos[0].Length != 64) { ts = null; break; }
+                                    int n = int.Parse(campos[1]);
+                                    ts.Add(new TrozoCdc { Pos = p, Len = n, Sha = campos[0] });
                                     p += n;
                                 }
                                 // The lengths must add up to the file size.
@@ -1390,17 +1390,17 @@ namespace AlvoBex
             long visto = 0;
             long t0 = Environment.TickCount;
             int ult = -1;
-            List<TrozoCdc> ts2 = cdc.Trocear(full, m0 =>
+            List<TrozoCdc> troceados = cdc.Trocear(full, n =>
             {
-                visto += m0; int p = (int)(visto * 100 / Math.Max(1, fi.Length));
+                visto += n; int p = (int)(visto * 100 / Math.Max(1, fi.Length));
                 // No text during the first 300 ms, so short files do not flash it.
                 if (p != ult && Environment.TickCount - t0 > 300) { ult = p; ui.Detalle(Textos.Analizando(p)); }
             });
             FileInfo fc = new FileInfo(full);
             // The list is kept only if the file did not change while it was chunked.
             if (fc.Length == fi.Length && fc.LastWriteTimeUtc == fi.LastWriteTimeUtc)
-                GuardarLista(a.Ruta, cdc.Perfil, fi, System.Linq.Enumerable.Select(ts2, t => new KeyValuePair<string, int>(t.Sha, t.Len)));
-            return ts2;
+                GuardarLista(a.Ruta, cdc.Perfil, fi, System.Linq.Enumerable.Select(troceados, t => new KeyValuePair<string, int>(t.Sha, t.Len)));
+            return troceados;
         }
 
         /// <summary>
@@ -1523,10 +1523,10 @@ namespace AlvoBex
                         bajar += t.Comp;
                     }
                     // Example: 40 MiB compressed in total with 15 MiB to fetch subtracts 25 MiB.
-                    long quitado2 = total - bajar;
-                    Interlocked.Add(ref totalAProcesar, -quitado2);
+                    long quitado = total - bajar;
+                    Interlocked.Add(ref totalAProcesar, -quitado);
                     // Recorded so IntentoCdc does not subtract the same amount twice.
-                    restadoAntes[a.Ruta] = quitado2;
+                    restadoAntes[a.Ruta] = quitado;
                     Log("plan previo de " + a.Ruta + ": bajar " + (bajar >> 20) + " MB comprimidos de " + (total >> 20));
                 }
                 catch (Exception e) { Log("plan previo de " + a.Ruta + " no se pudo: " + e.Message); }
@@ -1649,7 +1649,7 @@ namespace AlvoBex
             Log("trozos de " + a.Ruta + ": " + a.Trozos.Count + " · copiar " + copias.Count + " tramos (" + (aCopiar >> 20) + " MB, " + (mismo >> 20) + " en la misma posición que en lo instalado) · bajar " + orden.Count + " (" + (aBajar >> 20) + " MB comprimidos) · ya escritos " + (System.Linq.Enumerable.Count(ok, x => x)));
             // Undoes this attempt: adds delta back to the total and removes the bytes it
             // downloaded from progress.
-            Action recordar = delegate { Interlocked.Add(ref totalAProcesar, delta); Descontar(Interlocked.Read(ref aportado)); };
+            Action deshacer = delegate { Interlocked.Add(ref totalAProcesar, delta); Descontar(Interlocked.Read(ref aportado)); };
             if (orden.Count == 0 && copias.Count > 0) ui.Detalle(Textos.Get("montando"));
 
             bool fallo = false;
@@ -1774,7 +1774,7 @@ namespace AlvoBex
             GuardarBits(fich, a, ok, true);
 
             // 1 retries the same mode. Bits already on disk are kept.
-            if (fallo || !System.Linq.Enumerable.All(ok, x => x)) { recordar(); return 1; }
+            if (fallo || !System.Linq.Enumerable.All(ok, x => x)) { deshacer(); return 1; }
 
             if (new FileInfo(parte).Length == a.Bytes && ShaConAvance(parte, a.Bytes) == a.Sha)
             {
@@ -1785,7 +1785,7 @@ namespace AlvoBex
                 return 0;
             }
             Log("verificación fallida de " + a.Ruta + " tras armar con trozos (modo " + modo + ")");
-            recordar();
+            deshacer();
             // The assembled file does not match its hash, so the next mode starts from scratch.
             return 2;
         }
