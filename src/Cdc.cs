@@ -74,7 +74,7 @@ namespace AlvoBex
         {
             ulong m = 0;
             // Sets k bits spread over the 64. For example, k = 4 gives bits 0, 16, 32 and 48.
-            for (int i = 0; i < k; i++) m |= 1UL << (int)((long)i * 64 / k);
+            for (int i = 0; i < k; i++) m |= 1UL << (i * 64 / k);
             return m;
         }
 

@@ -341,7 +341,7 @@ namespace AlvoBex
                 // With a manifest, the installed list becomes the manifest's paths. With null it
                 // keeps the previous list, so files that are obsolete stay known until a run fully
                 // succeeds.
-                Dictionary<string, object> d = new Dictionary<string, object> { { "version", m != null ? m.Version : versionLocal }, { "instalados", System.Linq.Enumerable.ToList(m == null ? (IEnumerable<string>)instalados : System.Linq.Enumerable.Select(m.Archivos, a => a.Ruta)) }, { "cache", e } };
+                Dictionary<string, object> d = new Dictionary<string, object> { { "version", m != null ? m.Version : versionLocal }, { "instalados", System.Linq.Enumerable.ToList(m == null ? instalados : System.Linq.Enumerable.Select(m.Archivos, a => a.Ruta)) }, { "cache", e } };
                 // Written to a temporary file first, so a failure while writing leaves the
                 // previous state in place.
                 string tmp = rutaEstado + ".tmp";
